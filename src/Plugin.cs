@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using UnityEngine;
 
 namespace TaxmansOrders
 {
@@ -250,5 +251,12 @@ namespace TaxmansOrders
 
             QuestSelection.Started(type);
         }
+    }
+
+    // Taxmans vanliga repliker syns inte när HideTaxmanChatter är på; orders och spelarnas meddelanden går en annan väg.
+    [HarmonyPatch(typeof(TruckScreenText), nameof(TruckScreenText.TaxmanChatter))]
+    internal static class TaxmanChatterPatch
+    {
+        private static bool Prefix() => !Plugin.HideTaxmanChatter.Value;
     }
 }
