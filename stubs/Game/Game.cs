@@ -303,6 +303,8 @@ public class ValuableObject : MonoBehaviour
         if (dollarValueOverride > 0) dollarValueOriginal = dollarValueOverride;
         dollarValueCurrent = dollarValueOriginal;
         dollarValueSet = true;
+        // The level's haul can reach every valuable's value.
+        RoundDirector.instance.haulGoalMax += (int)dollarValueOriginal;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

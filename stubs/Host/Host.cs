@@ -124,7 +124,10 @@ public static class Host
                 Console.WriteLine("Every extraction point is completed.");
                 break;
             case "fall": Fall(number); break;
-            case "tumble": PlayerAvatar.instance.GetComponent<PlayerTumble>().BreakImpact(); break;
+            case "tumble":
+                Console.WriteLine(PlayerAvatar.instance.playerName + " tumbles into what they hold.");
+                PlayerAvatar.instance.GetComponent<PlayerTumble>().BreakImpact();
+                break;
             case "shoot": Shoot(); break;
             case "despawn": Despawn(); break;
             default: Console.WriteLine("Unknown command: " + words[0]); return;
@@ -202,7 +205,6 @@ public static class Host
         }
 
         RoundDirector.instance.haulGoal = 6000 + 2000 * RunManager.instance.levelsCompleted;
-        RoundDirector.instance.haulGoalMax = RoundDirector.instance.haulGoal * 2;
         LevelGenerator.Instance.Generated = true;
         GameDirector.instance.currentState = GameDirector.gameState.Main;
         TruckScreenText.instance.started = true;
