@@ -10,7 +10,7 @@ using UnityEngine;
 
 public class SemiFunc
 {
-    public enum itemType { drone, orb, cart, item_upgrade, player_upgrade, power_crystal, grenade, melee, healthPack, mine, tool, gun }
+    public enum itemType { drone, grenade, melee, healthPack, tool, gun }
 
     private static int runCurrency;
 
@@ -28,7 +28,7 @@ public class SemiFunc
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, EndWait }
+    public enum gameState { Load, Main }
 
     public static GameDirector instance;
     public gameState currentState;

@@ -21,7 +21,6 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public object CustomData;
-        public int Sender;
     }
 }
 
@@ -76,7 +75,7 @@ namespace Photon.Pun
             actors = raiseEventOptions.TargetActors ?? (raiseEventOptions.Receivers == ReceiverGroup.Others ? actors.Where(a => a != me)
                 : raiseEventOptions.Receivers == ReceiverGroup.MasterClient ? new[] { 1 } : actors);
             foreach (int actor in actors)
-                Kept.Add((actor, new EventData { Code = eventCode, CustomData = eventContent, Sender = me }));
+                Kept.Add((actor, new EventData { Code = eventCode, CustomData = eventContent }));
             return true;
         }
 
