@@ -46,7 +46,7 @@ namespace TaxmansOrders.Tests
 
             // Saying the word: the explosion reaches the others, the result the host.
             Play.Lines("chat imposter");
-            Assert.Equal(1, Play.Kept(2 == actor ? 3 : 2));
+            Assert.Single(PhotonNetwork.Kept, k => k.actor == (actor == 2 ? 3 : 2));
             Host.PlayAs(1);
             string host = Play.Lines("wait 0.1", "extract", "wait 10");
             Assert.Contains("[Effect]", host);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
-using Photon.Pun;
 using TaxmansOrders;
 using Xunit;
 
@@ -64,6 +63,5 @@ namespace TaxmansOrders.Tests
 
         internal static int Count(string text, string part) => text.Split(part).Length - 1;
 
-        internal static int Kept(int actor) => PhotonNetwork.Kept.Count(k => k.actor == actor);
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine;
 
 public class SemiFunc
 {
-    public enum itemType { drone, grenade, melee, healthPack, tool, gun }
+    public enum itemType { melee, healthPack, tool, gun }
 
     private static int runCurrency;
 
