@@ -176,7 +176,7 @@ namespace TaxmansOrders
             // dots, dashes and repeated letters are all gone - "I m p o s t e r",
             // "i.m.p.o.s.t.e.r", "imm posster", "---IMPOSTEUURRR..?", without
             // a new Words entry for any of them.
-            if (whole.Contains("impost") || whole.Contains("imposd")) return true;
+            if (Close(whole)) return true;
 
             // A leading separator produces an empty first token, which is skipped below.
             string[] tokens = System.Text.RegularExpressions.Regex.Split(sample, @"[^\p{L}]+");

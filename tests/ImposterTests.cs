@@ -36,7 +36,7 @@ namespace TaxmansOrders.Tests
         {
             foreach (string hit in new[] { "imposter", "i m p 0 s t e r", "impostore", "traitor", "you are the IMPOSTEUURRR..?", "impo ster" })
                 Assert.True(ForbiddenWord.Matches(hit), hit);
-            foreach (string miss in new[] { "important", "post", "", "impossible", "postman" })
+            foreach (string miss in new[] { "important", "post", "", "impossible", "postman", "I'm posting the map" })
                 Assert.False(ForbiddenWord.Matches(miss), miss);
         }
 
