@@ -187,8 +187,7 @@ namespace TaxmansOrders
             // later level.
             if (goldMaterial == null)
             {
-                Material m = new Material(Shader.Find("Standard"));
-                goldMaterial = m;
+                goldMaterial = new Material(Shader.Find("Standard"));
                 goldMaterial.name = "TaxmansOrders Gold";
                 goldMaterial.color = new Color(1f, 0.74f, 0.16f);
                 if (goldMaterial.HasProperty("_Metallic")) goldMaterial.SetFloat("_Metallic", 1f);
