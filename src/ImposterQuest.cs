@@ -98,17 +98,17 @@ namespace TaxmansOrders
             GameObject fireball = Resources.Load<GameObject>("Effects/Part Prefab Explosion");
             // FindObjectsOfTypeAll also returns loaded assets that are not in the scene. The first
             // one found is used.
-            ExplosionPreset customPreset = Resources.FindObjectsOfTypeAll<ExplosionPreset>()
+            ExplosionPreset preset = Resources.FindObjectsOfTypeAll<ExplosionPreset>()
                 .Length > 0 ? Resources.FindObjectsOfTypeAll<ExplosionPreset>()[0] : null;
             if (fireball == null) return;
 
             // Prefer ParticleScriptExplosion, exactly like a real grenade, when
             // there is a preset to hang it off.
-            if (customPreset != null)
+            if (preset != null)
             {
                 GameObject holder = new GameObject("TaxmansOrders Explosion");
                 ParticleScriptExplosion psx = holder.AddComponent<ParticleScriptExplosion>();
-                psx.explosionPreset = customPreset;
+                psx.explosionPreset = preset;
                 psx.explosionPrefab = fireball;
                 psx.Spawn(position, 1f, 0, 0, 1f, true, false, 1f, 0f);
                 // The holder is destroyed after one second.

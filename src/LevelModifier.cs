@@ -101,13 +101,13 @@ namespace TaxmansOrders
 
             if (Active == Kind.Rubber)
             {
-                foreach (PhysGrabObject grabbed in done)
+                foreach (PhysGrabObject obj in done)
                 {
-                    if (grabbed != null)
+                    if (obj != null)
                     {
                         // Short protection renewed every frame, so it holds for as long as the
                         // level is rubber.
-                        grabbed.OverrideIndestructible(0.5f);
+                        obj.OverrideIndestructible(0.5f);
                     }
                 }
 
