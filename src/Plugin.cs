@@ -7,7 +7,7 @@ using UnityEngine;
 namespace TaxmansOrders
 {
     // Taxmans uppdrag: var nivå kan en nugget, en imposter, ett glasnivå- eller ett
-    // gummenivåvillkor, TOTAL CHAOS eller absolut ingenting komma. Samma scenario
+    // gumminivåvillkor, TOTAL CHAOS eller absolut ingenting komma. Samma scenario
     // kommer aldrig tillbaka förrän minst två andra har förekommit.
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency("obridor.core", BepInDependency.DependencyFlags.HardDependency)]
@@ -32,7 +32,7 @@ namespace TaxmansOrders
         internal static ConfigEntry<int> NuggetMaxReward;
         internal static ConfigEntry<float> NuggetFragility;
 
-        internal static ConfigEntry<Plugin.QuestType> TestForceQuest;
+        internal static ConfigEntry<QuestType> TestForceQuest;
 
         internal static ConfigEntry<bool> ChaosEnabled;
         internal static ConfigEntry<float> ChaosEnemyBase;
@@ -58,7 +58,7 @@ namespace TaxmansOrders
         /// <summary>
         /// Callers pass a concrete type. With the default None, no real scenario is in test mode.
         /// </summary>
-        internal static bool Testing(Plugin.QuestType quest)
+        internal static bool Testing(QuestType quest)
         {
             return TestForceQuest.Value == quest;
         }
@@ -119,7 +119,7 @@ namespace TaxmansOrders
             RubberMinBounceSpeed = Config.Bind("Rubber", "MinBounceSpeed", 4f,
                 "Gumminivå: lägsta fallhastighet (m/s) som ger en studs (vanliga steg studsar inte).");
 
-            TestForceQuest = Config.Bind("Debug", "TestForceQuest", Plugin.QuestType.None,
+            TestForceQuest = Config.Bind("Debug", "TestForceQuest", QuestType.None,
                 "Endast för test: tvinga fram detta scenario varje nivå, även ensam " +
                 "(guldklumpen: en spelare räcker; impostern: du, korta tider).");
 
